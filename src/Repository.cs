@@ -401,7 +401,7 @@ namespace Brimerel.MIP.Platform.FileStorage
 
     public void AddKFactor(KFactor kfactor)
     {
-      _kfactorStorage.Add(kfactor);
+      _kfactorStorage.AddKFactor(kfactor);
     }
 
     public KFactor GetKFactor(Guid id)
@@ -656,9 +656,8 @@ namespace Brimerel.MIP.Platform.FileStorage
       User u = GetUser(userSid);
       if (u != null)
       {
-        _userSettingStorage.ChangeIsPinned(u.Id, sessionPath, isPinned);
+        return _userSettingStorage.ChangeIsPinned(u.Id, sessionPath, isPinned);
       }
-      // Always returns null, even when the pin state was changed.
       return null;
     }
 
@@ -841,6 +840,8 @@ namespace Brimerel.MIP.Platform.FileStorage
     /// </summary>
     public bool AddInstrument(Instrument instrument)
     {
+      // Asked before the instrument is stored: once a real one is stored, the answer is false.
+      bool allSimulatorsBefore = StoredInstruments.AreAllSimulators();
       bool result = StoredInstruments.AddInstrument(instrument);
       if (result)
       {
@@ -849,7 +850,7 @@ namespace Brimerel.MIP.Platform.FileStorage
         bool areAllSimulators = false;
         if (!instrument.IsSimulator)
         {
-          areAllSimulators = StoredInstruments.AreAllSimulators();
+          areAllSimulators = allSimulatorsBefore;
         }
         if (areAllSimulators)
         {
@@ -979,6 +980,10 @@ namespace Brimerel.MIP.Platform.FileStorage
     {
       // The audit trail storage is created only in DDE mode. In any other mode these audit methods
       // throw a NullReferenceException.
+      if (recordTypes == null || recordTypes.Count == 0)
+      {
+        recordTypes = Enum.GetValues<AuditTrailRecordType>();
+      }
       return _auditTrailStorage.GetAuditTrailRecords(userId, recordTypes, afterDate, beforeDate);
     }
 
