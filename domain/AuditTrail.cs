@@ -59,10 +59,10 @@ namespace Brimerel.MIP.Platform.Domain
     }
 
     /// <summary>
-    /// A change of settings; DataDump is the signed XML of the change.
+    /// A change recorded as the signed XML of the change (DataDump).
     /// </summary>
     [DataContract]
-    public class AuditTrailSettings : IAuditTrailRecord
+    public abstract class AuditTrailDataRecord : IAuditTrailRecord
     {
         [DataMember]
         public Guid Id { get; set; }
@@ -83,26 +83,18 @@ namespace Brimerel.MIP.Platform.Domain
     }
 
     /// <summary>
-    /// A change of an application setting; DataDump is the signed XML of the change.
+    /// A change of settings.
     /// </summary>
     [DataContract]
-    public class AuditTrailApplicationSetting : IAuditTrailRecord
+    public class AuditTrailSettings : AuditTrailDataRecord
     {
-        [DataMember]
-        public Guid Id { get; set; }
+    }
 
-        [DataMember]
-        public DateTime Date { get; set; }
-
-        [DataMember]
-        public Guid UserId { get; set; }
-
-        [DataMember]
-        public string DataDump { get; set; }
-
-        /// <summary>
-        /// The result of the signature check made on reading; not stored.
-        /// </summary>
-        public bool Verified { get; set; }
+    /// <summary>
+    /// A change of an application setting.
+    /// </summary>
+    [DataContract]
+    public class AuditTrailApplicationSetting : AuditTrailDataRecord
+    {
     }
 }
