@@ -100,12 +100,7 @@ namespace Brimerel.MIP.Platform.Domain.FileSerialization
             }
 
             Integrity = container.Integrity;
-            _items.Clear();
-            foreach (T item in container.ItemList)
-            {
-                _items[item.Id] = item;
-            }
-
+            SetItems(container.ItemList);
             return true;
         }
 
@@ -114,12 +109,7 @@ namespace Brimerel.MIP.Platform.Domain.FileSerialization
         /// </summary>
         public void SetAllItems(IEnumerable<T> items)
         {
-            _items.Clear();
-            foreach (T item in items)
-            {
-                _items[item.Id] = item;
-            }
-
+            SetItems(items);
             Save();
         }
 
@@ -255,6 +245,15 @@ namespace Brimerel.MIP.Platform.Domain.FileSerialization
         public void Dispose()
         {
             _filePersistor.Dispose();
+        }
+
+        private void SetItems(IEnumerable<T> items)
+        {
+            _items.Clear();
+            foreach (T item in items)
+            {
+                _items[item.Id] = item;
+            }
         }
 
         private void Save()
