@@ -141,8 +141,6 @@ namespace Brimerel.MIP.Platform.FileStorage
                 }
             }
 
-            // SaveInstruments overwrites this with the current Integrity before writing, so the
-            // exported file gets the stored value.
             persistInstruments.Integrity = Guid.Empty;
             SaveInstruments(persistInstruments, path);
         }
@@ -526,6 +524,7 @@ namespace Brimerel.MIP.Platform.FileStorage
 
         private void SaveInstruments(PersistenceContainer<Instrument> persistInstruments)
         {
+            persistInstruments.Integrity = Integrity;
             SaveInstruments(persistInstruments, _filePath);
         }
 
@@ -537,7 +536,6 @@ namespace Brimerel.MIP.Platform.FileStorage
         {
             persistInstruments.DataContentRevision = DataContentRevision;
             persistInstruments.DataSchemaRevision = DataSchemaRevision;
-            persistInstruments.Integrity = Integrity;
             if (string.IsNullOrEmpty(filePath) || filePath == _filePath)
             {
                 _filePersistor.Save(persistInstruments);
