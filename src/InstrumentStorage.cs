@@ -97,8 +97,7 @@ namespace Brimerel.MIP.Platform.FileStorage
 
         private void InstallFactoryInstruments(Guid integrity)
         {
-            string factoryInstruments = Platform_FileStorage.Instruments;
-            SetDefault(factoryInstruments, integrity);
+            SetDefault(Platform_FileStorage.Instruments, integrity);
         }
 
         /// <summary>
@@ -600,11 +599,11 @@ namespace Brimerel.MIP.Platform.FileStorage
         {
             if (dataContentRevision > DataContentRevision)
             {
-                throw new Exception(string.Format("Datacontextversion is higher than supported.", Array.Empty<object>()));
+                throw new Exception("Datacontextversion is higher than supported.");
             }
             else if (dataSchemaRevision > DataSchemaRevision)
             {
-                throw new Exception(string.Format("Dataschemaversion is higher than supported.", Array.Empty<object>()));
+                throw new Exception("Dataschemaversion is higher than supported.");
             }
         }
     }

@@ -42,8 +42,7 @@ namespace Brimerel.MIP.Platform.FileStorage
 
         public KFactor GetKFactor(Guid id)
         {
-            var returnValue = GetItem(id, true);
-            return returnValue;
+            return GetItem(id, true);
         }
 
         public void RemoveKFactor(Guid id)
