@@ -266,9 +266,8 @@ namespace Brimerel.MIP.Platform.FileStorage
                                 select a;
 
                             auditTrailRecords.AddRange(settingRecords);
-                            foreach (var auditTrailRecord in settingRecords)
+                            foreach (var setting in settingRecords)
                             {
-                                var setting = (AuditTrailSettings)auditTrailRecord;
                                 // Verified is set from the signature check of the record's
                                 // DataDump. An exception from the check ends this type and sets
                                 // Success to false.
@@ -286,9 +285,8 @@ namespace Brimerel.MIP.Platform.FileStorage
                                 select a;
 
                             auditTrailRecords.AddRange(appSettingRecords);
-                            foreach (var auditTrailRecord in appSettingRecords)
+                            foreach (var appSetting in appSettingRecords)
                             {
-                                var appSetting = (AuditTrailApplicationSetting)auditTrailRecord;
                                 appSetting.Verified =
                                     CryptoProvider.ValidateSignedData(appSetting.DataDump);
                             }
@@ -405,22 +403,21 @@ namespace Brimerel.MIP.Platform.FileStorage
         /// <returns>True with all system files missing</returns>
         private bool AreAllFilesMissing()
         {
-            // This checks the settings file, even though the variable is named for a log. The
-            // method returns true only when none of the three files exists.
-            var logExists = System.IO.File.Exists(System.IO.Path.Combine(_commonAppDataPath, AUDIT_TRAIL_SETTINGS_FILE));
-            if (logExists)
-            {
-                return false;
-            }
-
-            var settingsExists = System.IO.File.Exists(System.IO.Path.Combine(_commonAppDataPath, AUDIT_TRAIL_APP_SETTINGS_FILE));
+            // The method returns true only when none of the three files exists.
+            var settingsExists = System.IO.File.Exists(System.IO.Path.Combine(_commonAppDataPath, AUDIT_TRAIL_SETTINGS_FILE));
             if (settingsExists)
             {
                 return false;
             }
 
-            var usersExists = System.IO.File.Exists(System.IO.Path.Combine(_commonAppDataPath, AUDIT_TRAIL_LOGIN_FILE));
-            return !usersExists;
+            var appSettingsExists = System.IO.File.Exists(System.IO.Path.Combine(_commonAppDataPath, AUDIT_TRAIL_APP_SETTINGS_FILE));
+            if (appSettingsExists)
+            {
+                return false;
+            }
+
+            var loginExists = System.IO.File.Exists(System.IO.Path.Combine(_commonAppDataPath, AUDIT_TRAIL_LOGIN_FILE));
+            return !loginExists;
         }
     }
 }
