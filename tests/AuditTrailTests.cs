@@ -12,7 +12,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         private static readonly List<AuditTrailRecordType> SettingsOnly = new List<AuditTrailRecordType> { AuditTrailRecordType.Settings };
 
         [Fact]
-        public void Job16_TheDdeAuditTrailKeepsLoginsAndSettingsAndChecksTheirSignatures()
+        public void TheDdeAuditTrailKeepsLoginsAndSettingsAndChecksTheirSignatures()
         {
             Repository repository = Storage.Open(Storage.DdeType);
             Guid adminId = repository.GetUser(Storage.AdminSid).Id;

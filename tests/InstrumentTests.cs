@@ -8,7 +8,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
     public class InstrumentTests
     {
         [Fact]
-        public void Job14_InstrumentsAreAddedRenamedUpdatedMatchedAndRemoved()
+        public void InstrumentsAreAddedRenamedUpdatedMatchedAndRemoved()
         {
             Repository repository = Storage.Open();
             Assert.Equal(6, repository.GetAllInstruments().Count(i => i.IsSimulator));

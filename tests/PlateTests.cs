@@ -9,7 +9,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
     public class PlateTests
     {
         [Fact]
-        public void Job11_PlateTemplatesAndAdaptersAreStoredWithTheirLinks()
+        public void PlateTemplatesAndAdaptersAreStoredWithTheirLinks()
         {
             Repository repository = Storage.Open();
             Assert.Equal(3, repository.PlateTemplates.Count());
@@ -61,7 +61,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         }
 
         [Fact]
-        public void Job12_KFactorsAreAddedUpdatedAndRemoved()
+        public void KFactorsAreAddedUpdatedAndRemoved()
         {
             Repository repository = Storage.Open();
             Assert.Equal(2, repository.KFactors.Count(k => k.ReadOnly));
@@ -92,7 +92,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         }
 
         [Fact]
-        public void Job13_CurvesAreAddedFoundAndRemoved()
+        public void CurvesAreAddedFoundAndRemoved()
         {
             Repository repository = Storage.Open();
             Curve curve = new Curve { Id = Guid.NewGuid() };

@@ -8,7 +8,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
     public class SettingsAndLockTests
     {
         [Fact]
-        public void Job03_ApplicationSettingsAreReadChangedAndSaved()
+        public void ApplicationSettingsAreReadChangedAndSaved()
         {
             Repository repository = Storage.Open();
             Assert.Equal(ApplicationVersion.Create, repository.ApplicationVersion);
@@ -29,7 +29,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         }
 
         [Fact]
-        public void Job04_SessionLocksMatchPathsExactlyAndInstrumentLocksIgnoreCase()
+        public void SessionLocksMatchPathsExactlyAndInstrumentLocksIgnoreCase()
         {
             Repository repository = Storage.Open();
             repository.LockSession("/data/a.ses");

@@ -18,7 +18,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         private static readonly string[] AuditFiles = { "AuditTrailSettings.xml", "AuditTrailApplicationSettings.xml", "AuditTrailLogin.xml" };
 
         [Fact]
-        public void Job01_StandardStartCreatesTheDefaultsAndTheNextStartLoadsThem()
+        public void StandardStartCreatesTheDefaultsAndTheNextStartLoadsThem()
         {
             Repository repository = Repository.Instance;
 
@@ -39,7 +39,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         }
 
         [Fact]
-        public void Job02_DdeStartWritesOneIntegrityIdWithHashesAndReloadsStrictly()
+        public void DdeStartWritesOneIntegrityIdWithHashesAndReloadsStrictly()
         {
             Repository repository = Storage.Open(Storage.DdeType);
 
@@ -118,7 +118,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         }
 
         [Fact]
-        public void Job15_ExportWritesTheSystemFilesWithFactoryTemplatesKFactorsAndSimulatorsOnly()
+        public void ExportWritesTheSystemFilesWithFactoryTemplatesKFactorsAndSimulatorsOnly()
         {
             Repository repository = Storage.Open();
             PlateTemplate own = repository.GetPlateTemplate(Storage.FallbackPlateTemplateId);

@@ -14,7 +14,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         private static readonly Guid AdministratorsId = new Guid("A55F5169-A9D0-424A-AA9D-1F9A3E51A30A");
 
         [Fact]
-        public void Job05_UserGroupsAreAddedUpdatedAndDeletedWithTheirMembers()
+        public void UserGroupsAreAddedUpdatedAndDeletedWithTheirMembers()
         {
             Repository repository = Storage.Open();
             Assert.Equal(5, repository.GetPrivileges().Count());
@@ -63,7 +63,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         }
 
         [Fact]
-        public void Job06_SignInCreatesTheUserInTheCreateVersionAndUsersAreFoundAndKeepTheirKeys()
+        public void SignInCreatesTheUserInTheCreateVersionAndUsersAreFoundAndKeepTheirKeys()
         {
             Repository repository = Storage.Open();
             User ann = repository.GetUserWithLoginInfo(Login("S-1-5-21-1", @"LAB\ann"));
@@ -106,7 +106,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         }
 
         [Fact]
-        public void Job07_RecentSessionsComeNewestFirstAndKeepTheirPins()
+        public void RecentSessionsComeNewestFirstAndKeepTheirPins()
         {
             Repository repository = Storage.Open();
             string[] paths = SessionFiles(2);
@@ -158,7 +158,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         }
 
         [Fact]
-        public void Job08_CloudSearchStringsAndTheirFlagAreStoredPerUser()
+        public void CloudSearchStringsAndTheirFlagAreStoredPerUser()
         {
             Repository repository = Storage.Open();
             Assert.Empty(repository.GetCloudSearchStrings(Storage.AdminSid));
@@ -175,7 +175,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         }
 
         [Fact]
-        public void Job09_UserDefaultsFallBackToTheBuiltInTemplateAndTheFamilyDefault()
+        public void UserDefaultsFallBackToTheBuiltInTemplateAndTheFamilyDefault()
         {
             Repository repository = Storage.Open();
             Guid plate384 = repository.PlateTemplates.Single(t => t.WellCountX == 24).Id;
@@ -197,7 +197,7 @@ namespace Brimerel.MIP.Platform.FileStorage.Tests
         }
 
         [Fact]
-        public void Job10_UserUISettingsAreStored()
+        public void UserUISettingsAreStored()
         {
             Repository repository = Storage.Open();
             UserSettings settings = repository.GetUserUISettings(Storage.AdminSid);
